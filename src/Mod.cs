@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
+[assembly: MelonInfo(typeof(FlashLightEnhanced.Mod), "FlashLightEnhanced", "1.0.0", null)]
+
 namespace FlashLightEnhanced;
 
 /// <summary>
