@@ -91,7 +91,7 @@ public sealed class Host
                 default: output.WriteLine("Unknown command: " + line); break;
             }
         }
-        catch (Exception exception) when (exception is InvalidOperationException or FormatException or InvalidCastException)
+        catch (Exception exception) when (exception is InvalidOperationException or FormatException)
         {
             output.WriteLine(exception.Message);
         }

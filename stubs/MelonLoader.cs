@@ -17,12 +17,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class MelonMod
