@@ -32,10 +32,11 @@ public abstract class HostTests : IDisposable
         Directory.Delete(userData, true);
     }
 
-    protected string FileText => File.ReadAllText(Path.Combine(userData, "FlashLightEnhanced.json"));
+    private string SettingsPath => Path.Combine(userData, "FlashLightEnhanced.json");
+    protected string FileText => File.ReadAllText(SettingsPath);
     protected string FileColour => JsonDocument.Parse(FileText).RootElement.GetProperty("LightColor").GetString()!;
 
-    protected void WriteFile(string json) => File.WriteAllText(Path.Combine(userData, "FlashLightEnhanced.json"), json);
+    protected void WriteFile(string json) => File.WriteAllText(SettingsPath, json);
 
     protected static string Describe(Light light) => FormattableString.Invariant($"{light.color} {light.intensity} {light.range} {light.spotAngle}");
 }
