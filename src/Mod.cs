@@ -129,13 +129,12 @@ public sealed class Mod : MelonMod
 
     private static void Apply(Light light, FlashlightSettings settings)
     {
-        string argb = settings.LightColor;
+        string rgb = settings.LightColor;
         // Only the characters at 1..6 are read, as RR, GG and BB after a single leading character;
         // for "#FF8000" this gives (1, 0.502, 0, 1). Alpha is always 1.
-        Color color = new(byte.Parse(argb.Substring(1, 2), NumberStyles.HexNumber) / 255f,
-                          byte.Parse(argb.Substring(3, 2), NumberStyles.HexNumber) / 255f,
-                          byte.Parse(argb.Substring(5, 2), NumberStyles.HexNumber) / 255f, 1);
-        light.color = color;
+        light.color = new(byte.Parse(rgb.Substring(1, 2), NumberStyles.HexNumber) / 255f,
+                          byte.Parse(rgb.Substring(3, 2), NumberStyles.HexNumber) / 255f,
+                          byte.Parse(rgb.Substring(5, 2), NumberStyles.HexNumber) / 255f, 1);
         light.intensity = settings.Intensity;
         light.range = settings.Range;
         light.spotAngle = settings.SpotAngle;
