@@ -81,14 +81,13 @@ namespace FlashLightEnhanced
             status = Label("Status", "Changes are saved when you press Apply.", container.transform, .04f, .77f, .96f, .825f, fontSize - 3, Muted);
 
             GameObject enabledRow = Row("Enabled", "Custom appearance", container.transform, .65f, .75f);
-            Image enabledButton = MakeButton("Enabled", "", enabledRow.transform, .69f, .14f, .97f, .86f, () =>
+            enabledImage = MakeButton("Enabled", "", enabledRow.transform, .69f, .14f, .97f, .86f, () =>
             {
                 draftEnabled = !draftEnabled;
                 UpdateEnabled();
                 MarkDirty();
             }).GetComponent<Image>();
-            enabledImage = enabledButton;
-            enabledLabel = enabledButton.GetComponentInChildren<Text>();
+            enabledLabel = enabledImage.GetComponentInChildren<Text>();
 
             GameObject hueRow = Row("Hue", "Colour / #RRGGBB", container.transform, .52f, .63f);
             hue = Field("Hue", hueRow.transform, .61f, .15f, .91f, .85f);
