@@ -39,15 +39,15 @@ public sealed class SettingsStore
             settings.Validate();
             // The copy that was validated and written becomes Current, so later changes to the
             // caller's object do not alter the stored settings.
-            var normalised = settings.Copy();
-            string replacement = JsonSerializer.Serialize(normalised, new JsonSerializerOptions { WriteIndented = true });
+            var copy = settings.Copy();
+            string replacement = JsonSerializer.Serialize(copy, new JsonSerializerOptions { WriteIndented = true });
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // Writing to a unique file beside the target and then moving it over means a reader
             // never sees a half-written configuration.
             temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(temporary, replacement);
             File.Move(temporary, path, true);
-            Current = normalised;
+            Current = copy;
             // Storing the written text keeps the next Reload from parsing the file again and
             // raising the revision a second time.
             lastText = replacement;
